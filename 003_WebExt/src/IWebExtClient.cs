@@ -1,0 +1,7 @@
+namespace WebExt
+{
+    public interface IWebExtClient
+    {
+        string HandleRequest(string req);
+    }
+}

@@ -1,0 +1,7 @@
+namespace WebExt
+{
+    public interface IWebExtHandler
+    {
+        string HandleRequest(string req);
+    }
+}

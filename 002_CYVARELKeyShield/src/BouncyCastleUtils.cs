@@ -242,9 +242,9 @@ namespace CYVAREL.KeyShield {
       GeneralName genName = GeneralName.GetInstance(dtag);
 
       switch (genName.TagNo) {
-        case GeneralName.DirectoryName:
-          // Assumes this directory name is a two-element sequence of an OID and an implicitly
-          // tagged UTF8String, not a standard X.500 Name. Unknown OIDs are ignored.
+        case GeneralName.OtherName:
+          // An otherName entry: a two-element sequence of an OID and a [0]-tagged UTF8String.
+          // Unknown OIDs are ignored.
           Asn1Sequence sq = (Asn1Sequence)genName.Name;
           string objId = sq[0].ToString();
           string value = DerUtf8String.GetInstance(Asn1TaggedObject.GetInstance(sq[1]), false).GetString();

@@ -108,14 +108,13 @@ namespace Tests {
     [Fact]
     public void RunsTheActionThatFitsTheResultAndDescribesIt() {
       string seen = "";
-      KeyShieldUtils.Authenticate(TestCertificates.User(), TestCertificates.Ca)
-        .Authenticated(info => seen += "authenticated ")
-        .Else(info => seen += "else ");
+      var user = KeyShieldUtils.Authenticate(TestCertificates.User(), TestCertificates.Ca);
+      user.Authenticated(info => seen += "authenticated ").Else(info => seen += "else ");
       var foreign = KeyShieldUtils.Authenticate(TestCertificates.User(TestCertificates.OtherCaKey), TestCertificates.Ca);
       foreign.Authenticated(info => seen += "authenticated ").Else(info => seen += "else");
       Assert.Equal("authenticated else", seen);
       Assert.Equal("status: InvalidSignature\r\nerror: " + foreign.certError + "\r\n", foreign.ToString());
-      Assert.Contains("\r\nconnectorId: connector-7\r\n", KeyShieldUtils.Authenticate(TestCertificates.User(), TestCertificates.Ca).ToString());
+      Assert.Contains("\r\nconnectorId: connector-7\r\n", user.ToString());
     }
 
     static string Pem(params X509Certificate[] certs) {

@@ -1,4 +1,7 @@
 using CYVAREL.KeyShield;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.X509;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +21,29 @@ namespace Tests {
     [Fact]
     public void GetsTheUsersCertificateFromTheStationsClient() {
       string certFile = Path.GetTempFileName();
+      // Mono's user certificate stores, here with the test CA trusted and its CRL published.
+      string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+      string api = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\CYVAREL\KeyShield SSO Client").GetValue("api");
       try {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Environment.SetEnvironmentVariable("KSHIELD_CERT", null);
+        var revoked = TestCertificates.User();
+        var crl = new X509V2CrlGenerator();
+        crl.SetIssuerDN(TestCertificates.Ca.SubjectDN);
+        crl.SetThisUpdate(DateTime.UtcNow.AddDays(-1));
+        crl.SetNextUpdate(DateTime.UtcNow.AddDays(30));
+        crl.AddCrlEntry(revoked.SerialNumber, DateTime.UtcNow.AddDays(-1), CrlReason.KeyCompromise);
+        Directory.CreateDirectory(Path.Combine(config, ".mono/certs/Trust"));
+        Directory.CreateDirectory(Path.Combine(config, ".mono/certs/CA"));
+        File.WriteAllBytes(Path.Combine(config, ".mono/certs/Trust/ca.cer"), TestCertificates.Ca.GetEncoded());
+        File.WriteAllBytes(Path.Combine(config, ".mono/certs/CA/ca.crl"), crl.Generate(new Asn1SignatureFactory("SHA256WithRSA", TestCertificates.CaKey.Private)).GetEncoded());
+
+        // Not installed yet: not found, and found once installed.
+        File.Move(api, api + ".off");
+        Exception notFound = null;
+        Assert.False(KeyShieldClient.IfFound(client => { }, ex => notFound = ex));
+        Assert.NotNull(notFound);
+        File.Move(api + ".off", api);
         KeyShieldClient found = null;
         Assert.True(KeyShieldClient.IfFound(client => found = client, ex => Assert.Fail("no client: " + ex.Message)));
         found.SetStatusCallback(onStatus);
@@ -30,20 +54,31 @@ namespace Tests {
         Assert.Equal(KeyShieldClient.KSHIELD_UNAUTHENTICATED, found.GetCertificate("session-42", out buf));
         Assert.Null(buf);
 
-        byte[] der = TestCertificates.User().GetEncoded();
-        File.WriteAllBytes(certFile, der);
-        Environment.SetEnvironmentVariable("KSHIELD_CERT", certFile);
+        Func<X509Certificate, KeyShieldCertInfo> certInfo = cert => {
+          File.WriteAllBytes(certFile, cert.GetEncoded());
+          Environment.SetEnvironmentVariable("KSHIELD_CERT", certFile);
+          return found.GetCertInfo();
+        };
+        var user = TestCertificates.User();
+        var info = certInfo(user);
+        KeyShieldTests.AssertIdentity(info);
+        Assert.Equal(user.GetEncoded(), info.certData);
         Assert.Equal(KeyShieldClient.KSHIELD_STATUS_AUTHENTICATED, found.GetStatus());
-        var info = found.GetCertInfo();
+        Assert.Equal(CertificateStatus.InvalidContent, certInfo(TestCertificates.User(json: "{}")).certStatus);
+        Assert.Equal("Invalid Certificate!\n Revoked", certInfo(revoked).certError);
+        var foreign = TestCertificates.User(TestCertificates.OtherCaKey);
+        info = certInfo(foreign);
         Assert.Equal(CertificateStatus.InvalidSignature, info.certStatus);
         Assert.StartsWith("Invalid Certificate!\n ", info.certError);
-        Assert.Equal(der, info.certData);
+        Assert.Equal(foreign.GetEncoded(), info.certData);
 
         Assert.Equal(new[] { KeyShieldClient.KSHIELD_STATUS_DISCONNECTED }, statuses);
         Assert.NotEmpty(logged);
       } finally {
         Environment.SetEnvironmentVariable("KSHIELD_CERT", null);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         File.Delete(certFile);
+        Directory.Delete(config, true);
       }
     }
   }

@@ -66,7 +66,7 @@ namespace Tests {
   }
 
   public class KeyShieldTests {
-    static void AssertIdentity(KeyShieldCertInfo info) {
+    internal static void AssertIdentity(KeyShieldCertInfo info) {
       Assert.Equal(CertificateStatus.Authenticated, info.certStatus);
       Assert.Null(info.certError);
       Assert.Equal("bob", info.cn);
@@ -101,6 +101,7 @@ namespace Tests {
       Assert.NotNull(garbled.certError);
 
       var noStationKey = KeyShieldUtils.Authenticate(TestCertificates.User(json: "{\"hwTokenPresent\":\"false\"}"), TestCertificates.Ca);
+      Assert.Equal(CertificateStatus.InvalidContent, noStationKey.certStatus);
       Assert.Contains("KeyShield Private Extension", noStationKey.certError);
       Assert.Equal("bob", noStationKey.cn);
     }

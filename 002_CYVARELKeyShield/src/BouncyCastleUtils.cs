@@ -153,12 +153,13 @@ namespace CYVAREL.KeyShield {
 
     private static X509CertificateEntry[] ParsePemChain(string file) {
       List<X509CertificateEntry> certList = new List<X509CertificateEntry>();
-      // The reader and file stream are not disposed here.
-      PemReader pr = new PemReader(File.OpenText(file));
-      object e;
-      while ((e = pr.ReadObject()) != null) {
-        if (e is X509Certificate) {
-          certList.Add(new X509CertificateEntry((X509Certificate)e));
+      using (StreamReader reader = File.OpenText(file)) {
+        PemReader pr = new PemReader(reader);
+        object e;
+        while ((e = pr.ReadObject()) != null) {
+          if (e is X509Certificate) {
+            certList.Add(new X509CertificateEntry((X509Certificate)e));
+          }
         }
       }
       return certList.ToArray();

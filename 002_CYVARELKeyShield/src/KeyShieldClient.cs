@@ -113,13 +113,13 @@ namespace CYVAREL.KeyShield {
       IntPtr procAddress7 = GetProcAddress(libraryHandle, "kshieldSetLoggingCallback");
       // Each delegate keeps its function pointer for the life of the process. The library handle
       // is never released, so these pointers stay valid.
-      kshieldGetStatusDelegate = Marshal.GetDelegateForFunctionPointer(procAddress1, typeof(kshieldGetStatusFn)) as kshieldGetStatusFn;
-      kshieldStatusChangedDelegate = Marshal.GetDelegateForFunctionPointer(procAddress2, typeof(kshieldStatusChangedFn)) as kshieldStatusChangedFn;
-      kshieldGetCertificateDelegate = Marshal.GetDelegateForFunctionPointer(procAddress3, typeof(kshieldGetCertificateFn)) as kshieldGetCertificateFn;
-      kshieldRequestAuthCertificateDelegate = Marshal.GetDelegateForFunctionPointer(procAddress4, typeof(kshieldRequestAuthCertificateFn)) as kshieldRequestAuthCertificateFn;
-      kshieldFreeMemoryDelegate = Marshal.GetDelegateForFunctionPointer(procAddress5, typeof(kshieldFreeMemoryFn)) as kshieldFreeMemoryFn;
-      KeyShieldSetStatusCallbackDelegate = Marshal.GetDelegateForFunctionPointer(procAddress6, typeof(KeyShieldSetStatusCallbackFn)) as KeyShieldSetStatusCallbackFn;
-      KeyShieldSetLoggingCallbackDelegate = Marshal.GetDelegateForFunctionPointer(procAddress7
+      kshieldGetStatusDelegate = procAddress1 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress1, typeof(kshieldGetStatusFn)) as kshieldGetStatusFn;
+      kshieldStatusChangedDelegate = procAddress2 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress2, typeof(kshieldStatusChangedFn)) as kshieldStatusChangedFn;
+      kshieldGetCertificateDelegate = procAddress3 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress3, typeof(kshieldGetCertificateFn)) as kshieldGetCertificateFn;
+      kshieldRequestAuthCertificateDelegate = procAddress4 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress4, typeof(kshieldRequestAuthCertificateFn)) as kshieldRequestAuthCertificateFn;
+      kshieldFreeMemoryDelegate = procAddress5 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress5, typeof(kshieldFreeMemoryFn)) as kshieldFreeMemoryFn;
+      KeyShieldSetStatusCallbackDelegate = procAddress6 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress6, typeof(KeyShieldSetStatusCallbackFn)) as KeyShieldSetStatusCallbackFn;
+      KeyShieldSetLoggingCallbackDelegate = procAddress7 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress7
       , typeof(KeyShieldSetLoggingCallbackFn)) as KeyShieldSetLoggingCallbackFn;
     }
 
@@ -138,7 +138,9 @@ namespace CYVAREL.KeyShield {
       IntPtr retVal = IntPtr.Zero;
       if (key != null) {
         retVal = LoadLibrary((string)key.GetValue("api", null));
+        key.Dispose();
       }
+      localMachine.Dispose();
 
       return retVal;
     }
@@ -258,10 +260,11 @@ namespace CYVAREL.KeyShield {
         X509Chain ch = null;
 
         if (SystemCryptoUtils.VerifyCertificate(cert, out ch)) {
-          // A parse failure inside ParseCertificate sets InvalidContent, but that status is then
-          // overwritten with Authenticated on the next line.
+          // A parse failure inside ParseCertificate sets InvalidContent, and that status stays.
           KeyShieldCertInfo retCert = SystemCryptoUtils.ParseCertificate(cert);
-          retCert.certStatus = CertificateStatus.Authenticated;
+          if (retCert.certStatus != CertificateStatus.InvalidContent) {
+            retCert.certStatus = CertificateStatus.Authenticated;
+          }
           retCert.certData = cert.GetRawCertData();
 
           return retCert;
@@ -397,13 +400,14 @@ namespace CYVAREL.KeyShield {
     /// </summary>
     public static KeyShieldClient Instance {
       get {
-        // If init throws, instance has already been assigned, so later calls return that
-        // half-initialized object. Initialized then reports false.
+        // instance is assigned only once init has returned, so no thread sees a half-initialized
+        // object, and a failed init throws again on the next call.
         if (instance == null) {
           lock (syncRoot) {
             if (instance == null) {
-              instance = new KeyShieldClient();
-              instance.init();
+              KeyShieldClient client = new KeyShieldClient();
+              client.init();
+              instance = client;
             }
           }
         }

@@ -17,9 +17,10 @@ namespace CYVAREL.KeyShield {
         BouncyCastleUtils.VerifyCertificate(userAuthCert, apiCert);
         retCert = BouncyCastleUtils.ParseCertificate(userAuthCert);
 
-        // This overwrites InvalidContent set by ParseCertificate, so a parse failure still reports
-        // Authenticated, with certError filled.
-        retCert.certStatus = CertificateStatus.Authenticated;
+        // InvalidContent set by ParseCertificate stays, so a parse failure is not authenticated.
+        if (retCert.certStatus != CertificateStatus.InvalidContent) {
+          retCert.certStatus = CertificateStatus.Authenticated;
+        }
       } catch (CYVAREL.KeyShield.Exceptions.VerificationException e) {
         retCert = new KeyShieldCertInfo() {
           certStatus = CertificateStatus.InvalidSignature

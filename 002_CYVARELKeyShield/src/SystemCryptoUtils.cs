@@ -16,12 +16,13 @@ namespace CYVAREL.KeyShield {
     /// <returns>true if verification succeeded</returns>
     public static bool VerifyCertificate(X509Certificate2 cert, out X509Chain ch) {
       ch = new X509Chain();
-      // Revocation is skipped. Trust comes from the machine's certificate stores, not from a given
-      // CA as in BouncyCastleUtils.
-      ch.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+      // Revocation is checked against the CA's CRL. Trust comes from the machine's certificate
+      // stores, not from a given CA as in BouncyCastleUtils.
+      ch.ChainPolicy.RevocationMode = X509RevocationMode.Online;
       ch.Build(cert);
-      // Any chain status entry at all, even a non-fatal one, counts as failure.
-      return ch.ChainStatus.Length == 0;
+      // Any other chain status entry, even a non-fatal one, counts as failure; revocation that
+      // could not be checked (no CRL to be had) does not.
+      return Array.TrueForAll(ch.ChainStatus, s => (s.Status & ~(X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation)) == 0);
     }
 
     /// <summary>

@@ -23,6 +23,7 @@ namespace Tests {
       string certFile = Path.GetTempFileName();
       // Mono's user certificate stores, here with the test CA trusted and its CRL published.
       string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+      string stores = Path.Combine(config, ".mono/certs");
       string api = (string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\CYVAREL\KeyShield SSO Client").GetValue("api");
       try {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
@@ -33,10 +34,10 @@ namespace Tests {
         crl.SetThisUpdate(DateTime.UtcNow.AddDays(-1));
         crl.SetNextUpdate(DateTime.UtcNow.AddDays(30));
         crl.AddCrlEntry(revoked.SerialNumber, DateTime.UtcNow.AddDays(-1), CrlReason.KeyCompromise);
-        Directory.CreateDirectory(Path.Combine(config, ".mono/certs/Trust"));
-        Directory.CreateDirectory(Path.Combine(config, ".mono/certs/CA"));
-        File.WriteAllBytes(Path.Combine(config, ".mono/certs/Trust/ca.cer"), TestCertificates.Ca.GetEncoded());
-        File.WriteAllBytes(Path.Combine(config, ".mono/certs/CA/ca.crl"), crl.Generate(new Asn1SignatureFactory("SHA256WithRSA", TestCertificates.CaKey.Private)).GetEncoded());
+        Directory.CreateDirectory(Path.Combine(stores, "Trust"));
+        Directory.CreateDirectory(Path.Combine(stores, "CA"));
+        File.WriteAllBytes(Path.Combine(stores, "Trust/ca.cer"), TestCertificates.Ca.GetEncoded());
+        File.WriteAllBytes(Path.Combine(stores, "CA/ca.crl"), crl.Generate(new Asn1SignatureFactory("SHA256WithRSA", TestCertificates.CaKey.Private)).GetEncoded());
 
         // Not installed yet: not found, and found once installed.
         File.Move(api, api + ".off");

@@ -7,7 +7,7 @@ mono with it on stdin, and prints the reply it unframes.
 """
 import os, struct, subprocess, sys
 
-exe = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "001_sabnativehost", "bin", "Debug", "net48", "sabnativehost.exe")
+exe = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "sabnativehost", "bin", "Debug", "net48", "sabnativehost.exe")
 body = sys.argv[1].encode("utf-8")
 out = subprocess.run(["mono", exe], input=struct.pack("=I", len(body)) + body, stdout=subprocess.PIPE, check=True).stdout
 length = struct.unpack("=I", out[:4])[0]

@@ -1,4 +1,4 @@
-// Stand-in for the launcher, the program that hosts 003_WebExt's WebExtHandler for the native
+// Stand-in for the launcher, the program that hosts WebExt's WebExtHandler for the native
 // messaging host (not rebuilt): it does the launcher's part and no more, with a client that
 // answers each request with the request itself. It runs until it is stopped (Ctrl+C or kill).
 using System;

@@ -36,9 +36,6 @@ namespace CYVAREL.KeyShield {
     public const int KSHIELD_LOG_ERROR = 3;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int KShieldGetStatus_fn();
-
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int kshieldGetStatusFn();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -73,7 +70,7 @@ namespace CYVAREL.KeyShield {
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void KeyShieldSetStatusCallbackFn([MarshalAs(UnmanagedType.FunctionPtr)] KeyShieldStatusCallbackFn statusCallback);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    public delegate void KeyShieldSetLoggingCallbackFn([MarshalAs(UnmanagedType.FunctionPtr)] KeyShieldLoggingCallbackFn statusCallback);
+    public delegate void KeyShieldSetLoggingCallbackFn([MarshalAs(UnmanagedType.FunctionPtr)] KeyShieldLoggingCallbackFn loggingCallback);
 
     private KeyShieldSetStatusCallbackFn KeyShieldSetStatusCallbackDelegate = null;
     private KeyShieldSetLoggingCallbackFn KeyShieldSetLoggingCallbackDelegate = null;
@@ -104,23 +101,22 @@ namespace CYVAREL.KeyShield {
         throw new Exception(String.Format("Failed to load library (ErrorCode: {0})", errorCode));
       }
 
-      IntPtr procAddress1 = GetProcAddress(libraryHandle, "kshieldGetStatus");
-      IntPtr procAddress2 = GetProcAddress(libraryHandle, "kshieldStatusChanged");
-      IntPtr procAddress3 = GetProcAddress(libraryHandle, "kshieldGetCertificate");
-      IntPtr procAddress4 = GetProcAddress(libraryHandle, "kshieldRequestAuthCertificate");
-      IntPtr procAddress5 = GetProcAddress(libraryHandle, "kshieldFreeMemory");
-      IntPtr procAddress6 = GetProcAddress(libraryHandle, "kshieldSetStatusCallback");
-      IntPtr procAddress7 = GetProcAddress(libraryHandle, "kshieldSetLoggingCallback");
+      IntPtr getStatusAddress = GetProcAddress(libraryHandle, "kshieldGetStatus");
+      IntPtr statusChangedAddress = GetProcAddress(libraryHandle, "kshieldStatusChanged");
+      IntPtr getCertificateAddress = GetProcAddress(libraryHandle, "kshieldGetCertificate");
+      IntPtr requestAuthCertificateAddress = GetProcAddress(libraryHandle, "kshieldRequestAuthCertificate");
+      IntPtr freeMemoryAddress = GetProcAddress(libraryHandle, "kshieldFreeMemory");
+      IntPtr setStatusCallbackAddress = GetProcAddress(libraryHandle, "kshieldSetStatusCallback");
+      IntPtr setLoggingCallbackAddress = GetProcAddress(libraryHandle, "kshieldSetLoggingCallback");
       // Each delegate keeps its function pointer for the life of the process. The library handle
       // is never released, so these pointers stay valid.
-      kshieldGetStatusDelegate = procAddress1 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress1, typeof(kshieldGetStatusFn)) as kshieldGetStatusFn;
-      kshieldStatusChangedDelegate = procAddress2 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress2, typeof(kshieldStatusChangedFn)) as kshieldStatusChangedFn;
-      kshieldGetCertificateDelegate = procAddress3 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress3, typeof(kshieldGetCertificateFn)) as kshieldGetCertificateFn;
-      kshieldRequestAuthCertificateDelegate = procAddress4 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress4, typeof(kshieldRequestAuthCertificateFn)) as kshieldRequestAuthCertificateFn;
-      kshieldFreeMemoryDelegate = procAddress5 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress5, typeof(kshieldFreeMemoryFn)) as kshieldFreeMemoryFn;
-      KeyShieldSetStatusCallbackDelegate = procAddress6 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress6, typeof(KeyShieldSetStatusCallbackFn)) as KeyShieldSetStatusCallbackFn;
-      KeyShieldSetLoggingCallbackDelegate = procAddress7 == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer(procAddress7
-      , typeof(KeyShieldSetLoggingCallbackFn)) as KeyShieldSetLoggingCallbackFn;
+      kshieldGetStatusDelegate = getStatusAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldGetStatusFn>(getStatusAddress);
+      kshieldStatusChangedDelegate = statusChangedAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldStatusChangedFn>(statusChangedAddress);
+      kshieldGetCertificateDelegate = getCertificateAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldGetCertificateFn>(getCertificateAddress);
+      kshieldRequestAuthCertificateDelegate = requestAuthCertificateAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldRequestAuthCertificateFn>(requestAuthCertificateAddress);
+      kshieldFreeMemoryDelegate = freeMemoryAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldFreeMemoryFn>(freeMemoryAddress);
+      KeyShieldSetStatusCallbackDelegate = setStatusCallbackAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<KeyShieldSetStatusCallbackFn>(setStatusCallbackAddress);
+      KeyShieldSetLoggingCallbackDelegate = setLoggingCallbackAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<KeyShieldSetLoggingCallbackFn>(setLoggingCallbackAddress);
     }
 
     /// <summary>
@@ -128,9 +124,7 @@ namespace CYVAREL.KeyShield {
     /// LoadLibrary as a null name.
     /// </summary>
     private static IntPtr LoadKeyShieldDll(Microsoft.Win32.RegistryKey localMachine) {
-      Microsoft.Win32.RegistryKey key = null;
-
-      key = localMachine.OpenSubKey(
+      Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(
             @"Software\CYVAREL\KeyShield SSO Client"
           , Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree
       );

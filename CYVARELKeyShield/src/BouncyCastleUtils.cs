@@ -114,7 +114,7 @@ namespace CYVAREL.KeyShield {
       try {
         ParseSubjectAlternativeNames(cert, retVal);
         ParseKSPrivateExtension(cert, retVal);
-        GetSessionId(cert, retVal);
+        ParseSessionId(cert, retVal);
       } catch (CertificateParsingException e) {
         retVal.certStatus = CertificateStatus.InvalidContent;
         retVal.certError = e.Message;
@@ -166,11 +166,9 @@ namespace CYVAREL.KeyShield {
     }
 
     private static void ParseKSPrivateExtension(X509Certificate cert, KeyShieldCertInfo certInfo) {
-      string oidStr = PRIVATE_ENTERPRISE_CYVAREL_OID_KS_EXTENSION;
-
       // GetExtensionValue returns the extension's outer OCTET STRING. The real payload is a second
       // OCTET STRING inside it, hence the double unwrap below.
-      Asn1OctetString obj = cert.GetExtensionValue(new DerObjectIdentifier(oidStr));
+      Asn1OctetString obj = cert.GetExtensionValue(new DerObjectIdentifier(PRIVATE_ENTERPRISE_CYVAREL_OID_KS_EXTENSION));
 
       if (obj != null) {
         try {
@@ -196,18 +194,16 @@ namespace CYVAREL.KeyShield {
       }
     }
 
-    private static void GetSessionId(X509Certificate cert, KeyShieldCertInfo certInfo) {
+    private static void ParseSessionId(X509Certificate cert, KeyShieldCertInfo certInfo) {
       Asn1OctetString obj = cert.GetExtensionValue(new DerObjectIdentifier(DS_SESSION_ID));
 
       if (obj != null) {
         try {
           // The extension payload must be a DER UTF8String; any other string type throws and is
           // reported as a parsing error.
-          string sessionId =
+          certInfo.sessionId =
           DerUtf8String.GetInstance(
             Asn1Object.FromByteArray(obj.GetOctets())).GetString();
-
-          certInfo.sessionId = sessionId;
         } catch (Exception e) {
           throw new CertificateParsingException("Error parsing certificate Session ID: " + e.Message);
         }
@@ -218,7 +214,7 @@ namespace CYVAREL.KeyShield {
       string objFound;
       // A key that is present but has a JSON null value counts the same as a missing key.
       if (obj.TryGetValue(key, out objFound) && objFound != null) {
-        return objFound.ToString();
+        return objFound;
       } else {
         return null;
       }

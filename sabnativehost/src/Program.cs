@@ -58,13 +58,12 @@ namespace sab_native_host
         public static string Read()
         {
             var stdin = System.Console.OpenStandardInput();
-            int length = 0;
 
             var lengthBytes = new byte[4];
             // The browser prefixes each message with a 4-byte length in native byte order;
             // BitConverter reads it in this machine's order, little-endian on x86/x64.
             stdin.Read(lengthBytes, 0, 4);
-            length = BitConverter.ToInt32(lengthBytes, 0);
+            int length = BitConverter.ToInt32(lengthBytes, 0);
             System.Console.Error.WriteLine("req len: " + length);
 
             var buffer = new byte[length];

@@ -110,13 +110,20 @@ namespace CYVAREL.KeyShield {
       IntPtr setLoggingCallbackAddress = GetProcAddress(libraryHandle, "kshieldSetLoggingCallback");
       // Each delegate keeps its function pointer for the life of the process. The library handle
       // is never released, so these pointers stay valid.
-      kshieldGetStatusDelegate = getStatusAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldGetStatusFn>(getStatusAddress);
-      kshieldStatusChangedDelegate = statusChangedAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldStatusChangedFn>(statusChangedAddress);
-      kshieldGetCertificateDelegate = getCertificateAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldGetCertificateFn>(getCertificateAddress);
-      kshieldRequestAuthCertificateDelegate = requestAuthCertificateAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldRequestAuthCertificateFn>(requestAuthCertificateAddress);
-      kshieldFreeMemoryDelegate = freeMemoryAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<kshieldFreeMemoryFn>(freeMemoryAddress);
-      KeyShieldSetStatusCallbackDelegate = setStatusCallbackAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<KeyShieldSetStatusCallbackFn>(setStatusCallbackAddress);
-      KeyShieldSetLoggingCallbackDelegate = setLoggingCallbackAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<KeyShieldSetLoggingCallbackFn>(setLoggingCallbackAddress);
+      kshieldGetStatusDelegate = ToDelegate<kshieldGetStatusFn>(getStatusAddress);
+      kshieldStatusChangedDelegate = ToDelegate<kshieldStatusChangedFn>(statusChangedAddress);
+      kshieldGetCertificateDelegate = ToDelegate<kshieldGetCertificateFn>(getCertificateAddress);
+      kshieldRequestAuthCertificateDelegate = ToDelegate<kshieldRequestAuthCertificateFn>(requestAuthCertificateAddress);
+      kshieldFreeMemoryDelegate = ToDelegate<kshieldFreeMemoryFn>(freeMemoryAddress);
+      KeyShieldSetStatusCallbackDelegate = ToDelegate<KeyShieldSetStatusCallbackFn>(setStatusCallbackAddress);
+      KeyShieldSetLoggingCallbackDelegate = ToDelegate<KeyShieldSetLoggingCallbackFn>(setLoggingCallbackAddress);
+    }
+
+    /// <summary>
+    /// A missing export gives a zero address; its delegate stays null, for Initialized to see.
+    /// </summary>
+    private static T ToDelegate<T>(IntPtr procAddress) where T : class {
+      return procAddress == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<T>(procAddress);
     }
 
     /// <summary>
